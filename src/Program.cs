@@ -13,7 +13,7 @@ using log4net.Config;
 using NDesk.Options;
 using Ozeki.VoIP;
 using Ozeki.Network;
-
+using TransportType = Ozeki.VoIP.TransportType;
 using Ozeki.Common;
 using System.Configuration;
 using System.ComponentModel;
