@@ -37,9 +37,12 @@ namespace Ozeki.VoIP
 
     internal class SoftPhone : ISoftPhone
     {
-        private readonly List<CodecInfo> _codecs = new[] { "PCMU", "PCMA", "G722" }
-            .Select((name, i) => new CodecInfo { CodecName = name, CodecType = new[] { 0, 8, 9 }[i], MediaType = CodecMediaType.Audio, Enabled = true })
-            .ToList();
+        private readonly List<CodecInfo> _codecs = new List<CodecInfo>
+        {
+            new CodecInfo { CodecName = "PCMU", CodecType = 0, MediaType = CodecMediaType.Audio, Enabled = true },
+            new CodecInfo { CodecName = "PCMA", CodecType = 8, MediaType = CodecMediaType.Audio, Enabled = true },
+            new CodecInfo { CodecName = "G722", CodecType = 9, MediaType = CodecMediaType.Audio, Enabled = true }
+        };
         private readonly List<PhoneLine> _lines = new List<PhoneLine>();
 
         internal SoftPhone(IPAddress localAddress, int mediaPort)
@@ -102,6 +105,7 @@ namespace Ozeki.VoIP
         private TcpClient _client;
         private Stream _stream;
         private int _cseq;
+        private Task _events = Task.FromResult(0);
 
         internal PhoneLine(SoftPhone phone, SIPAccount account)
         {
@@ -194,6 +198,18 @@ namespace Ozeki.VoIP
                 Send(message.Response(481, "Call/Transaction Does Not Exist"));
         }
 
+        /// <summary>
+        /// Call events run one at a time, in order, on pool threads and never on the reader
+        /// thread, so that a handler that blocks does not stop SIP messages being read.
+        /// </summary>
+        internal void Raise(Action handler)
+        {
+            lock (_calls)
+            {
+                _events = _events.ContinueWith(t => handler());
+            }
+        }
+
         private void SetState(RegState state)
         {
             RegState = state;
@@ -206,17 +222,13 @@ namespace Ozeki.VoIP
         }
     }
 
-    /// <summary>
-    /// An outgoing call. Its events are raised in order on pool threads, never on the reader
-    /// thread, so that a handler that blocks does not stop SIP messages being read.
-    /// </summary>
+    /// <summary>An outgoing call, whose events its line raises.</summary>
     internal class PhoneCall : IPhoneCall
     {
         private readonly PhoneLine _line;
         private readonly string _from;
         private string _to, _target;
         private int _cseq = 1, _completed;
-        private Task _events = Task.FromResult(0);
 
         internal PhoneCall(PhoneLine line, DialParameters dialInfo)
         {
@@ -270,7 +282,7 @@ namespace Ozeki.VoIP
             if (!message.IsRequest)
             {
                 if (message.CSeqMethod == "INFO")
-                    Raise(() => InfoResponseReceived?.Invoke(this, new SIPInfoResponse()));
+                    _line.Raise(() => InfoResponseReceived?.Invoke(this, new SIPInfoResponse()));
                 else if (message.CSeqMethod == "INVITE" && message.StatusCode >= 200)
                 {
                     var answered = message.StatusCode < 300;
@@ -331,15 +343,8 @@ namespace Ozeki.VoIP
 
         private void Raise(CallState state)
         {
-            Raise(() => CallStateChanged?.Invoke(this, new CallStateChangedArgs { State = state }));
+            _line.Raise(() => CallStateChanged?.Invoke(this, new CallStateChangedArgs { State = state }));
         }
 
-        private void Raise(Action handler)
-        {
-            lock (this)
-            {
-                _events = _events.ContinueWith(t => handler());
-            }
-        }
     }
 }
