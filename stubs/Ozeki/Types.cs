@@ -20,14 +20,11 @@ namespace Ozeki.Common
 
     public enum LogLevel { Information, Important, Alert }
 
+    /// <summary>The levels filter nothing here: every SIP message received is logged.</summary>
     public class LogConfig
     {
-        public LogConfig(LogLevel level)
-        {
-            Level = level;
-        }
+        public LogConfig(LogLevel level) { }
 
-        public LogLevel Level { get; private set; }
         public LogLevel CallLogLevel { get; set; }
         public LogLevel SIPLogLevel { get; set; }
     }
