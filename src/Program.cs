@@ -345,8 +345,8 @@ namespace TestHarnessConsole
     public class SoftphoneWrapper : INotifyPropertyChanged, ILogger
     {
         /// <summary>
-        /// Guards PhoneCalls, which is changed from the placing thread and from SDK call-state
-        /// callbacks.
+        /// Guards PhoneCalls and the counts, which are changed from the placing thread and from SDK
+        /// call-state callbacks.
         /// </summary>
         private object _sync;
         public readonly ILog _Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
@@ -511,37 +511,37 @@ namespace TestHarnessConsole
                         PhoneCalls.Remove(call);
                     }
 
-                    // Both branches do the same work. When any call has a script entry, this
-                    // call's result comes from its own script, and AvgCallDuration holds only the
+                    // Both branches do the same work. When this call has a script entry, its
+                    // result comes from its own script, and AvgCallDuration holds only the
                     // duration of this call.
-                    if (CallScripts.Count > 1)
+                    if (CallScripts.ContainsKey(call) && CallScripts.Count > 1)
                     {
                         var completedEvent = new CompletedCallEvent { Call = call, script = CallScripts[call] };
                         HandleCompletedCall(completedEvent);
                         // The same script is checked again after it has been serialized, so the
                         // file name and the count agree.
-                        if (CallScripts[call].DidScriptSucceed())
+                        if (CallScripts[call]?.DidScriptSucceed() == true)
                         {
-                            SuccessCount++;
+                            lock (_sync) { SuccessCount++; }
                         }
                         else
                         {
-                            FailureCount++;
+                            lock (_sync) { FailureCount++; }
                         }
 
                         AvgCallDuration = completed - start;
                     }
-                    else if (CallScripts.Count == 1)
+                    else if (CallScripts.ContainsKey(call) && CallScripts.Count == 1)
                     {
                         var completedEvent = new CompletedCallEvent { Call = call, script = CallScripts[call] };
                         HandleCompletedCall(completedEvent);
-                        if (CallScripts[call].DidScriptSucceed())
+                        if (CallScripts[call]?.DidScriptSucceed() == true)
                         {
-                            SuccessCount++;
+                            lock (_sync) { SuccessCount++; }
                         }
                         else
                         {
-                            FailureCount++;
+                            lock (_sync) { FailureCount++; }
                         }
                         AvgCallDuration = completed - start;
                     }
@@ -552,12 +552,13 @@ namespace TestHarnessConsole
                         var duration = completed - start;
                         if (duration.TotalSeconds > MaxWaitTime)
                         {
-                            FailureCount++;
+                            lock (_sync) { FailureCount++; }
                         }
                         else
                         {
-                            SuccessCount++;
+                            lock (_sync) { SuccessCount++; }
                         }
+                        AvgCallDuration = duration;
                     }
                     CallScript outCallScript;
                     // TryRemove tolerates a call that never had a script entry.
@@ -680,7 +681,7 @@ namespace TestHarnessConsole
             {
                 Directory.CreateDirectory(outPutPath);
             }
-            var success = (e.script.DidScriptSucceed()) ? "Success_" : "Failed_";
+            var success = (e.script?.DidScriptSucceed() == true) ? "Success_" : "Failed_";
             CallScript.SerializeScript(e.script, string.Format("{0}{1}{2}.xml", outPutPath, success, e.Call.CallID));
         }
 
@@ -709,7 +710,7 @@ namespace TestHarnessConsole
                 return;
             // The handler is added only when there are no subscribers, so one wrapper-level
             // handler serves every call.
-            if (TransferRequested == null) { TransferRequested += HandleTransferEvent; }
+            lock (_sync) { if (TransferRequested == null) { TransferRequested += HandleTransferEvent; } }
 
             callScript.RunScript(e.Call);
         }

@@ -43,6 +43,19 @@ namespace TestHarnessConsole.Tests
             }
         }
 
+        [Theory]
+        [InlineData("--answer 2", null, "Success Count: 3 Failure Count: 0")]
+        [InlineData("", "<Steps />", "Success Count: 0 Failure Count: 3")]
+        public void ACallWithNoScriptToRunIsStillCounted(string serverArgs, string script, string counts)
+        {
+            using (new Server(serverArgs))
+            {
+                var run = new HarnessRun("-tc 3 -wpc 300 -wpcb 200 -rw 5 -w -sf script.xml", script ?? string.Format(Script, ""));
+
+                Assert.StartsWith(counts, run.Output.Substring(run.Output.LastIndexOf("Success Count:")));
+            }
+        }
+
         [Fact]
         public void RemoteHoldRunsTheScriptAgain()
         {

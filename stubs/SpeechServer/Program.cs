@@ -1,7 +1,8 @@
 // Stand-in for the speech server that the harness calls: a SIP registrar over TCP on
-// 127.0.0.1 with an IVR behind every dialled number. It answers each call, takes the first
-// DTMF digit as the menu choice, then transfers (--transfer-to DIGITS) or holds (--hold) the
-// call, and hangs up --hangup-ms after the answer. It prints a line for each event.
+// 127.0.0.1 with an IVR behind every dialled number. It answers each call (only the first
+// --answer N; the rest get 486 Busy Here), takes the first DTMF digit as the menu choice, then
+// transfers (--transfer-to DIGITS) or holds (--hold) the call, and hangs up --hangup-ms after
+// the answer. It prints a line for each event.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,6 +28,7 @@ namespace SpeechServer
                     case "--hangup-ms": server.HangupMs = int.Parse(args[++i]); break;
                     case "--transfer-to": server.TransferTo = args[++i]; break;
                     case "--hold": server.Hold = true; break;
+                    case "--answer": server.Answer = int.Parse(args[++i]); break;
                     default: throw new ArgumentException("Unknown option " + args[i]);
                 }
             }
@@ -57,7 +59,7 @@ namespace SpeechServer
 
     class Server
     {
-        public int Port = 5060, HangupMs = 1000;
+        public int Port = 5060, HangupMs = 1000, Answer = int.MaxValue;
         public string TransferTo;
         public bool Hold;
 
@@ -101,6 +103,12 @@ namespace SpeechServer
                     if (!codec.Success)
                     {
                         m.Response(488, "Not Acceptable Here").WriteTo(stream);
+                        break;
+                    }
+                    if (Interlocked.Decrement(ref Answer) < 0)
+                    {
+                        m.Response(486, "Busy Here").WriteTo(stream);
+                        Console.WriteLine("Busy {0}", m["Call-ID"]);
                         break;
                     }
                     call = new Call { Id = m["Call-ID"], From = m["To"] + ";tag=" + Guid.NewGuid().ToString("N").Substring(0, 8), To = m["From"], Target = SipMessage.Uri(m["Contact"]) };
