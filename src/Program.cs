@@ -51,7 +51,7 @@ namespace TestHarnessConsole
             int OriginalConcurrentCalls=4;
             int maxCalls = 24;
             int totalCalls = 20;
-            int e = 0;  // Exit Code
+            int exitCode = 0;
 
             int RegistrationWaitTime = 60;
             bool show_help = false;
@@ -114,14 +114,14 @@ namespace TestHarnessConsole
             {
                 try
                 {
-                    e = TestRunner.RunTestCalls(MaxWaitTime, ScriptFile, sa, RegistrationWaitTime,
+                    exitCode = TestRunner.RunTestCalls(MaxWaitTime, ScriptFile, sa, RegistrationWaitTime,
                         OriginalConcurrentCalls,
                         totalCalls, maxCalls, waitPerCallBlock, waitPerCall, DialNumber);
                 }
                 catch(Exception exc)
                 {
                     Console.WriteLine(exc);
-                    e = 3;
+                    exitCode = 3;
                 }
             }
             else
@@ -149,7 +149,7 @@ namespace TestHarnessConsole
                 Console.ReadLine();
                 return 1;
             }
-            return e;
+            return exitCode;
         }
 
         static void ShowHelp(OptionSet p)
@@ -481,8 +481,8 @@ namespace TestHarnessConsole
                     if (!string.IsNullOrEmpty(ScriptFile))
                     {
                         var scriptPath = ReturnAbsScriptPath(ScriptFile);
-                        var transferEvent = new AnsweredEventArgs { Call = call, ScriptPath = scriptPath };
-                        HandleNewCallAnswered(transferEvent);
+                        var answeredEvent = new AnsweredEventArgs { Call = call, ScriptPath = scriptPath };
+                        HandleNewCallAnswered(answeredEvent);
                     }
                     break;
                 case CallState.Completed:
@@ -629,8 +629,8 @@ namespace TestHarnessConsole
         public void InitSoftphone(bool useFixIP)
         {
             var localIP = SoftPhoneFactory.GetLocalIP();
-            // These are the local and remote ports passed to the softphone factory.
-            int localPort = 20000, remotePort = 20500;
+            // These bound the softphone's media ports.
+            int minPort = 20000, maxPort = 20500;
 
             // On re-initialisation, the old line is unregistered and the old softphone closed
             // before a new one is created.
@@ -642,11 +642,11 @@ namespace TestHarnessConsole
             }
             if (localIP != null && useFixIP)
             {
-                _softPhone = SoftPhoneFactory.CreateSoftPhone(localIP, localPort, remotePort);
+                _softPhone = SoftPhoneFactory.CreateSoftPhone(localIP, minPort, maxPort);
             }
             else
             {
-                _softPhone = SoftPhoneFactory.CreateSoftPhone(localPort, remotePort);
+                _softPhone = SoftPhoneFactory.CreateSoftPhone(minPort, maxPort);
             }
 
             EnableDefaultCodecs(_softPhone);

@@ -71,7 +71,7 @@ namespace TestHarnessConsole.Tests
         }
 
         [Fact]
-        public void TransferMessageGivesTheCallIdAndDigitsOfAnRefer()
+        public void TransferMessageGivesTheCallIdAndDigitsOfARefer()
         {
             var message = TransferMessage.ParseSIPMessage(Refer);
 
