@@ -239,7 +239,7 @@ namespace TestHarnessConsole
                             currentConcurrentCalls = ConcurrentCalls;
                         }
 
-                        for (var i = 0; i < (int)currentConcurrentCalls; i++)
+                        for (var i = 0; i < currentConcurrentCalls; i++)
                         {
                             wrapper.PlaceCall(DialNumber);
                             callsMade++;
@@ -449,19 +449,16 @@ namespace TestHarnessConsole
         private void InfoDataResponse(object sender, SIPInfoResponse e)
         {
             _Log.Info("InfoDataResponse event captured");
-            return;
         }
 
         private void InfoDataRecieved(object sender, Ozeki.Media.VoIPEventArgs<InfoData> e)
         {
             _Log.Info("InfoDataRecieved event captured");
-            return;
         }
 
         private void Transfer_CallStateChanged(object sender, Ozeki.Media.VoIPEventArgs<TransferState> e)
         {
             _Log.Info("Transfer_CallStateChanged event captured");
-            return;
         }
 
         void Call_CallStateChanged(object sender, CallStateChangedArgs e)
@@ -490,8 +487,7 @@ namespace TestHarnessConsole
                     // The default start is 100 years back. If StartTime cannot be read, the
                     // duration is huge and the call counts as a failure in the no-script branch
                     // below.
-                    var started = DateTime.Now;
-                    var start = started.AddYears(-100);
+                    var start = DateTime.Now.AddYears(-100);
                     call.CustomProperties.Add("EndTime", completed);
                     try
                     {
@@ -656,8 +652,7 @@ namespace TestHarnessConsole
         {
             // SupportedCodecs is a comma-separated appSetting. Names are compared exactly, without
             // trimming, against the SDK codec names. Audio codecs not listed are disabled.
-            var SupportedCodecs = System.Configuration.ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings["SupportedCodecs"].Value;
-            var supportedCodecs = SupportedCodecs.Split(',');
+            var supportedCodecs = System.Configuration.ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings["SupportedCodecs"].Value.Split(',');
 
             foreach (var codec in softPhone.Codecs.Where(c => c.MediaType == Ozeki.Media.CodecMediaType.Audio))
             {
@@ -752,7 +747,7 @@ namespace TestHarnessConsole
         {
             if (logEvent.EventCode == 70061)
             {
-                _Log.Info($"TRANFERRING");
+                _Log.Info("TRANFERRING");
             }
             else if (logEvent.EventCode == 30010)
             {
@@ -765,12 +760,12 @@ namespace TestHarnessConsole
                     var requestMessage = TransferMessage.ParseSIPMessage(logEvent.Message);
 
                     _Log.Info($"Found a number transferring to {requestMessage.JustTheTransferDigits()}");
-                    var transferEvent = new TransferEventArgs { Message = TransferMessage.ParseSIPMessage(logEvent.Message) };
+                    var transferEvent = new TransferEventArgs { Message = requestMessage };
 
                     // Raised on the SDK logging thread; subscribers run on that thread.
-                    TransferRequested?.Invoke((object)this, (EventArgs)transferEvent);
+                    TransferRequested?.Invoke(this, transferEvent);
                 }
-                _Log.Info($"SIP TRANSFER?");
+                _Log.Info("SIP TRANSFER?");
                 _Log.Info($"New 30010 EventCode {logEvent.Message}");
             }
             _Log.Info($"New MessageLog {logEvent.Message} EventCode {logEvent.EventCode}");
