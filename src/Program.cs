@@ -507,10 +507,9 @@ namespace TestHarnessConsole
                         PhoneCalls.Remove(call);
                     }
 
-                    // Both branches do the same work. When this call has a script entry, its
-                    // result comes from its own script, and AvgCallDuration holds only the
-                    // duration of this call.
-                    if (CallScripts.ContainsKey(call) && CallScripts.Count > 1)
+                    // When this call has a script entry, its result comes from its own script,
+                    // and AvgCallDuration holds only the duration of this call.
+                    if (CallScripts.ContainsKey(call))
                     {
                         var completedEvent = new CompletedCallEvent { Call = call, script = CallScripts[call] };
                         HandleCompletedCall(completedEvent);
@@ -525,20 +524,6 @@ namespace TestHarnessConsole
                             lock (_sync) { FailureCount++; }
                         }
 
-                        AvgCallDuration = completed - start;
-                    }
-                    else if (CallScripts.ContainsKey(call) && CallScripts.Count == 1)
-                    {
-                        var completedEvent = new CompletedCallEvent { Call = call, script = CallScripts[call] };
-                        HandleCompletedCall(completedEvent);
-                        if (CallScripts[call]?.DidScriptSucceed() == true)
-                        {
-                            lock (_sync) { SuccessCount++; }
-                        }
-                        else
-                        {
-                            lock (_sync) { FailureCount++; }
-                        }
                         AvgCallDuration = completed - start;
                     }
                     else
